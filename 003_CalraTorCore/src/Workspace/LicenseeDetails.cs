@@ -1,0 +1,6 @@
+namespace CalraTor.Core.Workspace;
+
+/// <summary>The licensee's name and role.</summary>
+public sealed record LicenseeDetails(
+    string? SignatoryName,
+    string? SignatoryRole);
