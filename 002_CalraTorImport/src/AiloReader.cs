@@ -49,13 +49,13 @@ public static partial class AiloReader
                 && Parse.OptionalAmount(line[weeklyIndex]) is { } weekly
                 && weekly > 0)
             {
-                rent = new Rent(weekly, RentPeriod.PerWeek);
+                rent = new Rent(weekly, RentPeriod.Weekly);
             }
             else if (columns.Optional("Monthly rent") is { } monthlyIndex
                      && Parse.OptionalAmount(line[monthlyIndex]) is { } monthly
                      && monthly > 0)
             {
-                rent = new Rent(monthly, RentPeriod.PerMonth);
+                rent = new Rent(monthly, RentPeriod.Monthly);
             }
 
             var reference = line[columns["Reference"]];

@@ -54,3 +54,6 @@ public readonly record struct Rent(decimal Amount, RentPeriod Period)
         return true;
     }
 }
+
+/// <summary>The interval a rent is paid over.</summary>
+public enum RentPeriod { Unknown, Weekly, Fortnightly, Monthly, Quarterly, Yearly }

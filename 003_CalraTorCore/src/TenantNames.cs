@@ -108,3 +108,6 @@ public static partial class TenantNames
     [GeneratedRegex(@"&|\bAND\b")]
     private static partial Regex AndWord();
 }
+
+/// <summary>How far two tenancies' tenant names agree; NotAvailable when either side has none.</summary>
+public enum TenantMatch { All, Some, None, NotAvailable }

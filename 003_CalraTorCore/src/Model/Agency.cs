@@ -61,3 +61,6 @@ public sealed record AgencyBond(string Id, IReadOnlyList<AgencyRow> Rows)
     public decimal? Required =>
         Rows.Any(r => r.Required.HasValue) ? Rows.Sum(r => r.Required ?? 0) : null;
 }
+
+/// <summary>The property-management system an agency report came from.</summary>
+public enum AgencySystem { Unknown, PropertyMe, PropertyTree, Ailo }

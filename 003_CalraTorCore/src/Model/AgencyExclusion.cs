@@ -7,3 +7,6 @@ namespace CalraTor.Core.Model;
 /// identity, kind, author and time.
 /// </summary>
 public sealed record AgencyExclusion(string Identity, AgencyExclusionKind Kind, string Author, DateTimeOffset At, string Comment = "") : MatchOverride(Comment);
+
+/// <summary>Why an agency bond needs no administrator bond.</summary>
+public enum AgencyExclusionKind { Commercial, NoBond }

@@ -1,8 +1,8 @@
 namespace CalraTor.Core.Model;
 
-public enum CheckOutcome { Pass, NotCompared, Warn, Fail }
+public enum CheckOutcome { Pass, NotChecked, Warning, Fail }
 
-public enum MatchMethod { Reference, Account, Address }
+public enum MatchMethod { BondReference, AddressAndAmount, Manual }
 
 public enum CheckKind
 {
@@ -11,14 +11,17 @@ public enum CheckKind
     Tenants,
 
     /// <summary>
-    /// Held against required.
+    /// The administrator's balance against what the agency holds.
     /// </summary>
     Value,
+
+    /// <summary>The bond against the state's weeks of rent.</summary>
+    Rent,
 }
 
 public sealed record CheckResult(CheckKind Kind, CheckOutcome Outcome, string Detail)
 {
-    public bool NeedsExplanation => Outcome is CheckOutcome.Warn or CheckOutcome.Fail;
+    public bool NeedsExplanation => Outcome is CheckOutcome.Warning or CheckOutcome.Fail;
 }
 
 /// <summary>
@@ -37,13 +40,13 @@ public sealed record BondMatch(
     public string Id => $"M:{Administrator.Id}:{Agency.Id}";
 
     /// <summary>
-    /// NotCompared does not count as an issue; only Warn and Fail need a person's explanation.
+    /// NotChecked does not count as an issue; only Warning and Fail need a person's explanation.
     /// </summary>
     public bool HasIssues => Checks.Any(c => c.NeedsExplanation);
 
     /// <summary>
     /// Only a passed value check counts as agreement; a value that was
-    /// <see cref="CheckOutcome.NotCompared"/> does not.
+    /// <see cref="CheckOutcome.NotChecked"/> does not.
     /// </summary>
     public bool ValuesAgree => Check(CheckKind.Value).Outcome == CheckOutcome.Pass;
 

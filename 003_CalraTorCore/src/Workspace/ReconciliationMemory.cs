@@ -17,6 +17,9 @@ public sealed record SignOff(
 
 public sealed record OutstandingItem(string Key, ItemSection Section, string Description);
 
+/// <summary>Where an outstanding item is listed.</summary>
+public enum ItemSection { MatchedWithIssues, AdministratorOnly, AgencyOnly }
+
 public sealed class ReconciliationMemory
 {
     private const string FileName = "memory.dat";
