@@ -210,11 +210,11 @@ public static class AuditPdf
                     foreach (var kind in Enum.GetValues<CheckKind>())
                     {
                         // Outcomes are counted over every matched bond, not only those with
-                        // issues. Mismatch and Missing are counted together under "Flagged".
+                        // issues. Warning and Fail are counted together under "Flagged".
                         var outcomes = c.R.Matched.Select(m => m.Check(kind).Outcome).ToList();
                         t.Cell().PaddingVertical(2).Text(ReportContent.CheckName(kind));
                         t.Cell().PaddingVertical(2).Text(outcomes.Count(o => o == CheckOutcome.Pass).ToString(ReportContent.Au));
-                        t.Cell().PaddingVertical(2).Text(outcomes.Count(o => o is CheckOutcome.Mismatch or CheckOutcome.Missing).ToString(ReportContent.Au));
+                        t.Cell().PaddingVertical(2).Text(outcomes.Count(o => o is CheckOutcome.Warning or CheckOutcome.Fail).ToString(ReportContent.Au));
                         t.Cell().PaddingVertical(2).Text(outcomes.Count(o => o == CheckOutcome.NotChecked).ToString(ReportContent.Au));
                     }
                 });
