@@ -43,8 +43,8 @@ public sealed partial class LicenceViewModel : ObservableObject
     public string StatusText => State.Status switch
     {
         LicenseStatus.Valid => "Licensed",
-        LicenseStatus.Renewing => "Licensed, ending soon",
-        LicenseStatus.Grace => "Licensed, check overdue",
+        LicenseStatus.ExpiringSoon => "Licensed, ending soon",
+        LicenseStatus.RefreshOverdue => "Licensed, check overdue",
         LicenseStatus.Expired => "Expired",
         LicenseStatus.Revoked => "Revoked",
         LicenseStatus.Invalid => "Not valid",

@@ -87,9 +87,9 @@ public sealed partial class LicenseeSettingsViewModel : ObservableObject
     {
         var newPin = _dialogs.AskPin(new PinRequest(
             Title: "Change PIN",
-            Prompt: "Choose a new licensee PIN.",
-            ShowCreate: true, ShowReset: false,
-            PrimaryCaption: "OK", SecondaryCaption: "Cancel")).Pin;
+            Message: "Choose a new licensee PIN.",
+            IsNew: true, OfferReset: false,
+            OkText: "OK", CancelText: "Cancel")).Pin;
         // A null PIN means the dialog was cancelled, so nothing changes.
         if (newPin is null) return;
 

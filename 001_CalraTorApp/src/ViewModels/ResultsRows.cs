@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using CalraTor.Core;
 using CalraTor.Core.Model;
+using CalraTor.Core.Workspace;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CalraTor.App.ViewModels;
 
@@ -13,31 +15,52 @@ public sealed record CheckRow(CheckResult Result)
     /// </summary>
     public string Name => Result.Kind switch
     {
-        CheckKind.BondReference => "Bond reference",
-        CheckKind.PropertyAddress => "Property address",
-        CheckKind.BondValue => "Bond value",
-        CheckKind.RentalOffer => "Bond vs 4 weeks rent",
+        CheckKind.Reference => "Bond reference",
+        CheckKind.Address => "Property address",
+        CheckKind.Value => "Bond value",
+        CheckKind.Rent => "Bond vs 4 weeks rent",
         CheckKind.Tenants => "Tenant names",
         _ => Result.Kind.ToString(),
     };
     /// <summary>
-    /// The Verify outcome is shown as "Check", and any outcome not listed here shows as "Not
+    /// The Warning outcome is shown as "Check", and any outcome not listed here shows as "Not
     /// checked".
     /// </summary>
     public string Outcome => Result.Outcome switch
     {
         CheckOutcome.Pass => "Pass",
-        CheckOutcome.Verify => "Check",
-        CheckOutcome.Issue => "Issue",
+        CheckOutcome.Warning => "Check",
+        CheckOutcome.Fail => "Issue",
         _ => "Not checked",
     };
     public string Detail => Result.Detail;
     public CheckOutcome Level => Result.Outcome;
 }
 
-public sealed class MatchRow : ExplainableRow
+/// <summary>
+/// A row a person can explain: the text is the session's explanation under the item's key, and
+/// writing it records it in the session by whoever prepares the reconciliation.
+/// </summary>
+public abstract class ExplainableRow(ReconciliationSession session, string key, Func<string> author) : ObservableObject
 {
-    public BondMatch Match { get; }
+    public string Key { get; } = key;
+
+    public string Explanation
+    {
+        get => session.ExplanationFor(Key)?.Text ?? "";
+        set
+        {
+            if (value == Explanation) return;
+            session.Explain(Key, value, author());
+            OnPropertyChanged();
+        }
+    }
+}
+
+public sealed class MatchRow(ReconciliationSession session, BondMatch match, Func<string> author)
+    : ExplainableRow(session, ReconciliationSession.KeyOf(match), author)
+{
+    public BondMatch Match { get; } = match;
     public string Reference => Match.Administrator.ReferenceText;
     public string AgencyReference => Match.Agency.ReferenceText;
     public string AdministratorAddress => Display.Of(Match.Administrator.Address);
@@ -54,18 +77,19 @@ public sealed class MatchRow : ExplainableRow
     public string Issues => HasIssues ? string.Join(", ", Match.Checks.Where(c => c.NeedsExplanation).Select(c => new CheckRow(c).Name)) : "None";
     public string Method => Match.Method switch
     {
-        MatchMethod.ReferenceNumber => "Reference",
+        MatchMethod.BondReference => "Reference",
         MatchMethod.AddressAndAmount => "Address and amount",
-        MatchMethod.ManualLink => "Linked by user",
+        MatchMethod.Manual => "Linked by user",
         _ => Match.Method.ToString(),
     };
     public string Evidence => Match.Evidence;
-    public IReadOnlyList<CheckRow> Checks { get; }
+    public IReadOnlyList<CheckRow> Checks { get; } = match.Checks.Select(c => new CheckRow(c)).ToList();
 }
 
-public sealed class AdministratorOnlyRow : ExplainableRow
+public sealed class AdministratorOnlyRow(ReconciliationSession session, AdministratorBond bond, Func<string> author)
+    : ExplainableRow(session, ReconciliationSession.KeyOf(bond), author)
 {
-    public AdministratorBond Bond { get; }
+    public AdministratorBond Bond { get; } = bond;
     public string Reference => Bond.ReferenceText;
     public string Address => Display.Of(Bond.Address);
     public string Tenants => Bond.Tenants;
@@ -77,9 +101,10 @@ public sealed class AdministratorOnlyRow : ExplainableRow
     public string Lodged => Bond.LodgedOn?.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) ?? "";
 }
 
-public sealed class AgencyOnlyRow : ExplainableRow
+public sealed class AgencyOnlyRow(ReconciliationSession session, AgencyBond bond, Func<string> author)
+    : ExplainableRow(session, ReconciliationSession.KeyOf(bond), author)
 {
-    public AgencyBond Bond { get; }
+    public AgencyBond Bond { get; } = bond;
     public string Reference => Bond.ReferenceText;
     public string Address => Display.Of(Bond.Address);
     public string Tenants => Bond.Tenants;

@@ -23,7 +23,7 @@ public sealed partial class SessionViewModel : ObservableObject
     private readonly IDialogs _dialogs;
     private readonly AppServices _services;
 
-    public SessionViewModel(ReconciliationSession session, string path, IDialogs dialogs, AppServices services)
+    public SessionViewModel(ReconciliationSession session, string? path, IDialogs dialogs, AppServices services)
     {
         Session = session;
         FilePath = path;
@@ -260,7 +260,7 @@ public sealed partial class SessionViewModel : ObservableObject
     private bool CanMark() => SelectedAgencyOnly is not null && IsOpen;
 
     [RelayCommand(CanExecute = nameof(CanMark))]
-    private void MarkCommercial() => Mark(AgencyExclusionKind.CommercialBond);
+    private void MarkCommercial() => Mark(AgencyExclusionKind.Commercial);
 
     [RelayCommand(CanExecute = nameof(CanMark))]
     private void MarkNoBond() => Mark(AgencyExclusionKind.NoBond);

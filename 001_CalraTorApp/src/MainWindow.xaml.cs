@@ -1,0 +1,20 @@
+using System.ComponentModel;
+using System.Windows;
+using CalraTor.App.ViewModels;
+
+namespace CalraTor.App;
+
+/// <summary>The main window, over a ShellViewModel.</summary>
+public partial class MainWindow : Window
+{
+    public MainWindow() => InitializeComponent();
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        // Unsaved work is only lost when the user says so.
+        e.Cancel = DataContext is ShellViewModel shell && !shell.ConfirmDiscard();
+        base.OnClosing(e);
+    }
+
+    private void OnExit(object sender, RoutedEventArgs e) => Close();
+}
