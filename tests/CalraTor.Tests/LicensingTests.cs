@@ -40,7 +40,7 @@ public sealed class LicensingTests : IDisposable
 
     private HttpLicenseClient Client(TestHandler handler) => new(
         new HttpClient(handler),
-        new LicensingOptions(new Uri("http://127.0.0.1:5081/api/calrator/v1/"), "test-issuer", new Dictionary<string, ECDsa> { ["k1"] = _key }),
+        new LicensingOptions(new Uri("http://licensing.test/api/calrator/v1/"), "test-issuer", new Dictionary<string, ECDsa> { ["k1"] = _key }),
         _files.Path, new TestProtector(), Device);
 
     [Fact]

@@ -37,7 +37,7 @@ public sealed class SettingsViewModelTests : IDisposable
         using var key = ECDsa.Create();
         var client = new HttpLicenseClient(
             new HttpClient(new TestHandler(_ => TestHandler.Json(HttpStatusCode.NotFound, "{\"code\":\"invalid_key\",\"message\":\"This licence key is not recognised.\"}"))),
-            new LicensingOptions(new Uri("http://127.0.0.1:5081/api/calrator/v1/"), LicensingOptions.DefaultIssuer, new Dictionary<string, ECDsa>()),
+            new LicensingOptions(new Uri("http://licensing.test/api/calrator/v1/"), LicensingOptions.DefaultIssuer, new Dictionary<string, ECDsa>()),
             _files.Path, new TestProtector(), new DeviceInfo("m", "PC", "2.0.0"));
         var vm = new LicenceViewModel(client, _dialogs) { KeyText = "BG-ABCDE-FGHJK-MNPQR-STVWX" };
 
