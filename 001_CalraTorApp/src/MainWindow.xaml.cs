@@ -17,4 +17,11 @@ public partial class MainWindow : Window
     }
 
     private void OnExit(object sender, RoutedEventArgs e) => Close();
+
+    // A recent file's menu item carries the file as its data context.
+    private void OnRecent(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is System.Windows.Controls.MenuItem { DataContext: RecentItem item } && DataContext is ShellViewModel shell)
+            shell.OpenRecentCommand.Execute(item);
+    }
 }

@@ -20,7 +20,7 @@ public sealed class HolidayCalendar(string state, IEnumerable<PublicHoliday> hol
 
 public static class BusinessDays
 {
-    public static bool IsBusinessDay(DateOnly date, IHolidayCalendar calendar) =>
+    private static bool IsBusinessDay(DateOnly date, IHolidayCalendar calendar) =>
         date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday) && !calendar.IsHoliday(date);
 
     /// <summary>
