@@ -151,11 +151,14 @@ internal sealed class RowElement : Element
 {
     public List<(float? Fixed, float Weight, Slot Slot)> Items { get; } = [];
 
-    private float[] Widths(float width)
+    private float[] Widths(float width) => Share(width, Items.Select(i => (i.Fixed, i.Weight)).ToList());
+
+    /// <summary>Fixed widths first; what is left is shared by weight. Tables size their columns the same way.</summary>
+    internal static float[] Share(float width, List<(float? Fixed, float Weight)> parts)
     {
-        var free = Math.Max(0, width - Items.Sum(i => i.Fixed ?? 0));
-        var weights = Items.Where(i => i.Fixed is null).Sum(i => i.Weight);
-        return Items.Select(i => i.Fixed ?? (weights == 0 ? 0 : free * i.Weight / weights)).ToArray();
+        var free = Math.Max(0, width - parts.Sum(p => p.Fixed ?? 0));
+        var weights = parts.Where(p => p.Fixed is null).Sum(p => p.Weight);
+        return parts.Select(p => p.Fixed ?? (weights == 0 ? 0 : free * p.Weight / weights)).ToArray();
     }
 
     public override SKSize Measure(float width, float height, PageContext page)
@@ -183,12 +186,7 @@ internal sealed class TableElement : Element
     public List<Slot> HeaderCells { get; init; } = [];
     public List<Slot> Cells { get; init; } = [];
 
-    private float[] Widths(float width)
-    {
-        var free = Math.Max(0, width - Columns.Sum(c => c.Fixed ?? 0));
-        var weights = Columns.Where(c => c.Fixed is null).Sum(c => c.Weight);
-        return Columns.Select(c => c.Fixed ?? (weights == 0 ? 0 : free * c.Weight / weights)).ToArray();
-    }
+    private float[] Widths(float width) => RowElement.Share(width, Columns);
 
     private List<List<Slot>> Rows(List<Slot> cells) => cells.Chunk(Math.Max(1, Columns.Count)).Select(r => r.ToList()).ToList();
 
