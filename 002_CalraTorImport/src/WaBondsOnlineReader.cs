@@ -61,9 +61,8 @@ public static partial class WaBondsOnlineReader
                 // WA prints it as 'SUM:$1234.56' in the balance column.
                 if (Money.TryParse(line[columns["CURRENT balance"]].Replace("SUM:", "", StringComparison.OrdinalIgnoreCase), out var t))
                     reportedTotal = t;
-                // Rows after the trailer are still read as bonds; nothing stops the loop at the
-                // trailer.
-                continue;
+                // The trailer ends the bonds; anything after it is not read.
+                break;
             }
 
             // The administrator's name is carried on every row; we take it once. WA's column

@@ -81,10 +81,10 @@ internal sealed class ReportContent(ReconciliationSession session)
         // unique.
         var admin = Session.AdministratorReport.Bonds.ToDictionary(b => b.Id);
         var agency = ReconciliationEngineFacade.AgencyBonds(Session).ToDictionary(g => g.Id);
-        foreach (var o in Session.Overrides)
+        // Exclusions are overrides too, but they have their own section; only links and unlinks
+        // are decisions.
+        foreach (var o in Session.Overrides.Where(o => o is ManualLink or ManualUnlink))
         {
-            // An override that is neither a link nor an unlink gives an empty decision, with admin
-            // id 0 and an empty agency id.
             var (decision, adminId, agencyId) = o switch
             {
                 ManualLink k => ("Linked", k.AdministratorId, k.AgencyId),

@@ -40,14 +40,17 @@ public sealed class ReportsTests : IDisposable
     [Fact]
     public void The_workbook_holds_the_totals_and_one_row_per_bond()
     {
-        using var wb = new XLWorkbook(new MemoryStream(AuditWorkbook.Create(Session())));
+        var session = Session();
+        session.Exclude(session.Current.AgencyNothingHeld[0], CalraTor.Core.Model.AgencyExclusionKind.NoBond, "sam", "Application only");
+        using var wb = new XLWorkbook(new MemoryStream(AuditWorkbook.Create(session)));
 
         var summary = wb.Worksheet("Summary");
         Assert.Equal(("A", 4, 6400m), (summary.Cell(5, 1).GetString(), summary.Cell(5, 3).GetValue<int>(), summary.Cell(5, 4).GetValue<decimal>()));
         Assert.Equal(("E", 1, 900m), (summary.Cell(9, 1).GetString(), summary.Cell(9, 3).GetValue<int>(), summary.Cell(9, 4).GetValue<decimal>()));
         Assert.StartsWith("A − D + E does not equal B: matched bonds differ by $100.00.", summary.Cell(11, 1).GetString());
         int Rows(string sheet) => wb.Worksheet(sheet).RowsUsed().Count() - 1;
-        Assert.Equal((2, 3, 1, 1, 0), (Rows("Matched with issues"), Rows("All matched"), Rows("Administrator only"), Rows("Agency only"), Rows("Needing no bond")));
+        Assert.Equal((2, 3, 1, 1, 1), (Rows("Matched with issues"), Rows("All matched"), Rows("Administrator only"), Rows("Agency only"), Rows("Needing no bond")));
+        Assert.Equal(1, Rows("Link decisions"));
         Assert.Equal("Tenancy ended; refund pending. (sam, " + DateTime.Now.ToString("d/MM/yyyy", System.Globalization.CultureInfo.GetCultureInfo("en-AU")) + ")",
             wb.Worksheet("Administrator only").Cell(2, 7).GetString());
         Assert.Equal(["Linked", "Same house; the agency holds $100 less."], [wb.Worksheet("Link decisions").Cell(2, 1).GetString(), wb.Worksheet("Link decisions").Cell(2, 4).GetString()]);

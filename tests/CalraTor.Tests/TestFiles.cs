@@ -37,7 +37,8 @@ public sealed class TestFolder : IDisposable
 
     /// <summary>
     /// Four bonds: one the agency holds under the same reference, one at the same unit written
-    /// another way, one at the same house for a different amount, one the agency does not list.
+    /// another way, one at the same house for a different amount, one the agency does not list;
+    /// a line after the trailer is not a bond.
     /// </summary>
     public string Administrator(int extraBonds = 0) => File(AdministratorName,
         "Report,Monthly bonds\n\n" +
@@ -48,7 +49,7 @@ public sealed class TestFolder : IDisposable
         "40003/25,\"1 Lonely Way, Perth WA 6000\",Acme Realty,O Four,Sam Hill,1000.00,0.00,04-Oct-25,Active,1000.00\n" +
         string.Concat(Enumerable.Range(1, extraBonds).Select(i =>
             $"{50000 + i}/25,\"{i} Long Street, Perth WA 6000\",Acme Realty,Owner {i},Tenant {i},500.00,0.00,04-Oct-25,Active,500.00\n")) +
-        $"COUNT,{4 + extraBonds},,,,,,,,SUM:$6400.00\n");
+        $"COUNT,{4 + extraBonds},,,,,,,,SUM:$6400.00\n\nReport produced 03-Dec-26 09:14\n");
 
     /// <summary>The agency's side of <see cref="Administrator"/>, with one bond of its own and a rental application.</summary>
     public string PropertyTree() => File("bonds.csv",
