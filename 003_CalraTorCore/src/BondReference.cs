@@ -81,6 +81,7 @@ public readonly partial record struct BondReference(int Number, int Year)
 
     // A number-slash-number surrounded by digits or another slash is part of something
     // else: a date, a sum, an address. Better to say nothing than to say the wrong bond.
-    [GeneratedRegex(@"(?<![\d./\\-])(\d{3,7}\s*[/\\]\s*\d{2,4}|\d{2}\s*[/\\]\s*\d{3,7})(?![\d./\\-])")]
+    // A full stop after it ends a sentence unless a digit follows.
+    [GeneratedRegex(@"(?<![\d./\\-])(\d{3,7}\s*[/\\]\s*\d{2,4}|\d{2}\s*[/\\]\s*\d{3,7})(?![\d/\\-]|\.\d)")]
     private static partial Regex EmbeddedReference();
 }

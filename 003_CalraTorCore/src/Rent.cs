@@ -39,10 +39,12 @@ public readonly record struct Rent(decimal Amount, RentPeriod Period)
         if (string.IsNullOrWhiteSpace(text)) return false;
 
         var s = text.Trim();
-        // The period code is the text after the last space, and everything before it is the
-        // amount.
+        // The period code is the text after the last space, or the last two words where they
+        // make one code ("per week"), and everything before it is the amount.
         var space = s.LastIndexOf(' ');
         if (space < 0) return false;
+        var before = s.LastIndexOf(' ', space - 1);
+        if (before >= 0 && ParsePeriod(s[(before + 1)..]) != RentPeriod.Unknown) space = before;
 
         var period = ParsePeriod(s[(space + 1)..]);
         // Rejecting Unknown here means a Rent built by TryParse always has a non-null Weekly.

@@ -91,6 +91,9 @@ public sealed class SessionViewModelTests : IDisposable
     {
         Assert.False(_vm.SignOffCommand.CanExecute(null));
         ExplainAll();
+        _vm.SelectedAgencyOnly = _vm.AgencyOnly[0];
+        var requeried = 0;
+        _vm.MarkCommercialCommand.CanExecuteChanged += (_, _) => requeried++;
         var path = Path.Combine(_files.Path, "march.calrator");
         _dialogs.ConfirmAnswers.Enqueue(true);
         _dialogs.SaveAnswers.Enqueue(path);
@@ -98,6 +101,8 @@ public sealed class SessionViewModelTests : IDisposable
         _vm.SignOffCommand.Execute(null);
 
         Assert.Equal(("Development licensee", "Licensee"), (_vm.Session.SignedOff!.Name, _vm.Session.SignedOff.Role));
+        // The still-selected agency-only row can no longer be marked, and the buttons are told so.
+        Assert.True(requeried > 0 && !_vm.MarkCommercialCommand.CanExecute(null));
         Assert.True(SessionFile.Load(path).IsSignedOff);
         Assert.False(_vm.IsDirty);
         Assert.Equal("2025-03, 4 bonds", Assert.Single(_licence.Usage).Describe());

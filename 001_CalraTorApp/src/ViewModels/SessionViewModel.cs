@@ -231,9 +231,16 @@ public sealed partial class SessionViewModel : ObservableObject
         // An empty property name tells bindings that every property changed. This covers the many
         // computed headers and texts that have no notifications of their own.
         OnPropertyChanged(string.Empty);
-        // CanSignOffNow depends on Session state, which no ObservableProperty here tracks, so its
-        // command has to be re-queried by hand.
+        // CanSignOffNow and every IsOpen check depend on Session state, which no ObservableProperty
+        // here tracks, so their commands have to be re-queried by hand.
         SignOffCommand.NotifyCanExecuteChanged();
+        MarkCommercialCommand.NotifyCanExecuteChanged();
+        MarkNoBondCommand.NotifyCanExecuteChanged();
+        PutBackCommand.NotifyCanExecuteChanged();
+        LinkSuggestionCommand.NotifyCanExecuteChanged();
+        DismissSuggestionCommand.NotifyCanExecuteChanged();
+        UnlinkCommand.NotifyCanExecuteChanged();
+        LinkSelectedCommand.NotifyCanExecuteChanged();
     }
 
     private void RebuildMatches()
