@@ -49,7 +49,7 @@ public static partial class PropertyMeReader
                 // Band text is read from the first column only when Property sits there; otherwise
                 // bands are ignored and every row keeps a null band.
                 int? bandAt = cols["Property"] > 0 ? 0 : null;
-                string? propertyHeld = null;
+                string? manager = null;
 
                 var data = new List<AgencyRow>();
                 foreach (var r in rows.Skip(header + 1))
@@ -58,16 +58,16 @@ public static partial class PropertyMeReader
                     string? Opt(string name) =>
                         cols.Optional(name) is { } i ? r.Cell(i + 1).GetFormattedString().Trim() : null;
 
-                    var colour = Cell("Property");
+                    var property = Cell("Property");
                     // A row with no property is never a tenancy: it is either a band label or
                     // filler, and is skipped either way.
-                    if (colour.Length == 0)
+                    if (property.Length == 0)
                     {
                         // A band row without a property tags the rows below it, with the text in
                         // its first column, until the next one.
                         if (bandAt is { } first &&
                             r.Cell(first + 1).GetFormattedString().Trim() is { Length: > 0 } band)
-                            propertyHeld = band;
+                            manager = band;
                         continue;
                     }
 
@@ -80,9 +80,9 @@ public static partial class PropertyMeReader
                         rent = new Rent(amount, Rent.ParsePeriod(Opt("Rent Period")));
 
                     data.Add(new AgencyRow(
-                        row, reference, Parse.Reference(reference), AddressParser.Parse(colour), Cell("Tenant"),
+                        row, reference, Parse.Reference(reference), AddressParser.Parse(property), Cell("Tenant"),
                         Parse.Amount(Cell("Bond Held"), "Bond Held", row),
-                        Opt("Bond Required") is { } req ? Parse.OptionalAmount(req) : null, rent, null, propertyHeld));
+                        Opt("Bond Required") is { } req ? Parse.OptionalAmount(req) : null, rent, null, manager));
                 }
 
                 // Only the first sheet with the signature is read; any later matching sheets are

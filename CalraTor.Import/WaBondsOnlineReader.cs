@@ -71,11 +71,11 @@ public static partial class WaBondsOnlineReader
 
             // The raw reference is kept next to its parsed form, so the report can still show
             // exactly what WA printed.
-            var wa = line[columns["FULL Bond Ref"]];
+            var referenceText = line[columns["FULL Bond Ref"]];
             bonds.Add(new AdministratorBond(
                 bonds.Count + 1,
-                wa,
-                Parse.Reference(wa),
+                referenceText,
+                Parse.Reference(referenceText),
                 AddressParser.Parse(line[columns["Bond Address"]]),
                 line[columns["Owners"]],
                 line[columns["Tenants"]],

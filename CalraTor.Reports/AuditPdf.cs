@@ -52,10 +52,7 @@ public static class AuditPdf
                 // start on a fresh page.
                 Page(page, c, branding, p =>
                 {
-                    p.Item().Element(x =>
-                    {
-                        Summary(x, c);
-                    });
+                    p.Item().Element(x => Summary(x, c));
                 });
             });
 
@@ -70,13 +67,13 @@ public static class AuditPdf
                     p.Item().PaddingTop(18).Element(x => Heading(x, "2. Bonds in the administrator report only",
                         "Held by the bond administrator but not in the agency report."));
                     p.Item().Element(x => OneSidedTable(x, c,
-                        c.R.AdministratorOnly.Select(a => (a.ReferenceText, ReportContent.Address(a.Address), a.Tenants,
+                        c.Current.AdministratorOnly.Select(a => (a.ReferenceText, ReportContent.Address(a.Address), a.Tenants,
                             Money.Format(a.Balance), c.Explanation(ReconciliationSession.KeyOf(a))))));
 
                     p.Item().PaddingTop(18).Element(x => Heading(x, "3. Bonds in the agency report only",
                         "Recorded by the agency as lodged but not held by the bond administrator."));
                     p.Item().Element(x => OneSidedTable(x, c,
-                        c.R.AgencyOnly.Select(g => (g.ReferenceText, ReportContent.Address(g.Address), g.Tenants,
+                        c.Current.AgencyOnly.Select(g => (g.ReferenceText, ReportContent.Address(g.Address), g.Tenants,
                             Money.Format(g.Held), c.Explanation(ReconciliationSession.KeyOf(g))))));
 
                     // Materialised here because the count decides whether the section and its
@@ -197,7 +194,7 @@ public static class AuditPdf
                 // Teal when the totals reconcile, red otherwise; the statement text itself comes
                 // from ReportContent.
                 col.Item().PaddingTop(6).Text(c.ReconcileStatement).SemiBold()
-                    .FontColor(c.R.Totals.Reconciles ? Teal : "#C62828");
+                    .FontColor(c.Current.Totals.Reconciles ? Teal : "#C62828");
 
                 col.Item().PaddingTop(16).Element(x => Heading(x, "Checks on matched bonds", null));
                 col.Item().Table(t =>
@@ -211,7 +208,7 @@ public static class AuditPdf
                     {
                         // Outcomes are counted over every matched bond, not only those with
                         // issues. Warning and Fail are counted together under "Flagged".
-                        var outcomes = c.R.Matched.Select(m => m.Check(kind).Outcome).ToList();
+                        var outcomes = c.Current.Matched.Select(m => m.Check(kind).Outcome).ToList();
                         t.Cell().PaddingVertical(2).Text(ReportContent.CheckName(kind));
                         t.Cell().PaddingVertical(2).Text(outcomes.Count(o => o == CheckOutcome.Pass).ToString(ReportContent.Au));
                         t.Cell().PaddingVertical(2).Text(outcomes.Count(o => o is CheckOutcome.Warning or CheckOutcome.Fail).ToString(ReportContent.Au));

@@ -66,7 +66,7 @@ public static class AuditWorkbook
             wb,
             "Administrator only",
             ["Reference", "Address", "Tenants", "Owners", "Lodged", "Balance", "Explanation"],
-            c.R.AdministratorOnly.Select(a => new object[]
+            c.Current.AdministratorOnly.Select(a => new object[]
             {
                 a.ReferenceText, ReportContent.Address(a.Address), a.Tenants, a.Owners,
                 a.LodgedOn?.ToString("dd/MM/yyyy", ReportContent.Au) ?? "", a.Balance,
@@ -78,7 +78,7 @@ public static class AuditWorkbook
             wb,
             "Agency only",
             ["Reference", "Address", "Tenants", "Property manager", "Report lines", "Held", "Explanation"],
-            c.R.AgencyOnly.Select(g => new object[]
+            c.Current.AgencyOnly.Select(g => new object[]
             {
                 g.ReferenceText, ReportContent.Address(g.Address), g.Tenants, g.First.Manager ?? "",
                 string.Join(", ", g.Rows.Select(x => x.Line)), g.Held, c.Explanation(ReconciliationSession.KeyOf(g)),
@@ -89,7 +89,7 @@ public static class AuditWorkbook
             wb,
             "Needing no bond",
             ["Reference", "Address", "Tenants", "Held", "Marked as"],
-            c.R.AgencyExcluded.Select(x => new object[]
+            c.Current.AgencyExcluded.Select(x => new object[]
             {
                 x.Bond.ReferenceText, ReportContent.Address(x.Bond.Address), x.Bond.Tenants, x.Bond.Held, ReportContent.ExclusionReason(x),
             }),
@@ -103,11 +103,11 @@ public static class AuditWorkbook
             "All matched",
             ["Reference", "Administrator address", "Agency address", "Administrator balance", "Agency held", "Linked by",
                 "Reference check", "Address check", "Value check", "Rent check", "Tenants check"],
-            c.R.Matched.Select(m => new object[]
+            c.Current.Matched.Select(m => new object[]
                     {
                         m.Administrator.ReferenceText, ReportContent.Address(m.Administrator.Address), ReportContent.Address(m.Agency.Address),
                         m.Administrator.Balance, m.Agency.Held, m.Evidence,
-                    }.Concat(m.Checks.Select(x => (object)x.Outcome.ToString()))
+                    }.Concat(m.Checks.Select(x => x.Outcome.ToString()))
                     .ToArray()),
             [4, 5]);
 
@@ -148,8 +148,8 @@ public static class AuditWorkbook
                 // them. Everything else is written as text, and null becomes an empty cell.
                 cell.Value = values[i] switch
                 {
-                    decimal dec => (XLCellValue)dec,
-                    int dec => dec,
+                    decimal amount => (XLCellValue)amount,
+                    int number => number,
                     var other => other?.ToString() ?? "",
                 };
             }

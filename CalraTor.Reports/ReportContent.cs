@@ -18,7 +18,7 @@ internal sealed class ReportContent(ReconciliationSession session)
     /// Always reads the session's current reconciliation, so two reads of a total can differ if the
     /// session changes in between.
     /// </summary>
-    public Reconciliation R => Session.Current;
+    public Reconciliation Current => Session.Current;
     public static readonly CultureInfo Au = CultureInfo.GetCultureInfo("en-AU");
 
     /// <summary>
@@ -31,11 +31,11 @@ internal sealed class ReportContent(ReconciliationSession session)
 
     public IReadOnlyList<(string Id, string Label, Total Total)> Totals =>
     [
-        ("A", "Administrator report", R.Totals.Administrator),
-        ("B", "Agency report (held)", R.Totals.Agency),
-        ("C", "Matched", R.Totals.Matched),
-        ("D", "Administrator only", R.Totals.AdministratorOnly),
-        ("E", "Agency only", R.Totals.AgencyOnly),
+        ("A", "Administrator report", Current.Totals.Administrator),
+        ("B", "Agency report (held)", Current.Totals.Agency),
+        ("C", "Matched", Current.Totals.Matched),
+        ("D", "Administrator only", Current.Totals.AdministratorOnly),
+        ("E", "Agency only", Current.Totals.AgencyOnly),
     ];
 
     /// <summary>
@@ -43,16 +43,16 @@ internal sealed class ReportContent(ReconciliationSession session)
     /// among matched bonds, not the gap in the equation.
     /// </summary>
     public string ReconcileStatement =>
-        R.Totals.Reconciles
+        Current.Totals.Reconciles
             ? "A − D + E = B: the reports reconcile."
             : "A − D + E does not equal B: matched bonds differ by "
-            + $"{Money.Format(R.Totals.MatchedDifference)}. The value differences are listed and explained below.";
+            + $"{Money.Format(Current.Totals.MatchedDifference)}. The value differences are listed and explained below.";
 
     public string Compliance
     {
         get
         {
-            if (R.ReconcileBy is not { } due)
+            if (Current.ReconcileBy is not { } due)
             {
                 return "Reconcile-by date unknown: the agency report carries no date.";
             }
@@ -72,7 +72,7 @@ internal sealed class ReportContent(ReconciliationSession session)
             + (o.PreparedBy is { Length: > 0 } p ? $". Prepared by {p}." : "")
             : "Not signed off: this is a draft.";
 
-    public IEnumerable<BondMatch> MatchedWithIssues => R.Matched.Where(m => m.HasIssues);
+    public IEnumerable<BondMatch> MatchedWithIssues => Current.Matched.Where(m => m.HasIssues);
 
     /// <summary>Each manual link decision with the two bonds it names, as reference and address.</summary>
     public IEnumerable<(string Decision, string Administrator, string Agency, string Reason)> Decisions()
@@ -123,7 +123,7 @@ internal sealed class ReportContent(ReconciliationSession session)
         : "No bond required";
 
     public IEnumerable<(string Ref, string Addr, string Tenants, string Held, string Why)> Excluded =>
-        R.AgencyExcluded.Select(x => (x.Bond.ReferenceText, Address(x.Bond.Address), x.Bond.Tenants, Money.Format(x.Bond.Held), ExclusionReason(x)));
+        Current.AgencyExcluded.Select(x => (x.Bond.ReferenceText, Address(x.Bond.Address), x.Bond.Tenants, Money.Format(x.Bond.Held), ExclusionReason(x)));
 
     public static string ExclusionReason(ExcludedAgencyBond x) =>
         $"{ExclusionName(x.Exclusion.Kind)} ({x.Exclusion.Author}, {x.Exclusion.At.ToString("d/MM/yyyy", Au)})";

@@ -168,13 +168,13 @@ public sealed class LicenseeStore
             // order concatenated in WriteSignature.
             var nonce = envelope.AsSpan(0, AesGcm.NonceByteSizes.MaxSize);
             var tag = envelope.AsSpan(nonce.Length, AesGcm.TagByteSizes.MaxSize);
-            var sealed_ = envelope.AsSpan(nonce.Length + tag.Length);
+            var ciphertext = envelope.AsSpan(nonce.Length + tag.Length);
             // GCM adds no padding, so the plaintext is exactly as long as the ciphertext.
-            var image = new byte[sealed_.Length];
+            var image = new byte[ciphertext.Length];
             using var aes = new AesGcm(SignatureKey(pin), AesGcm.TagByteSizes.MaxSize);
             // A wrong key or altered bytes make Decrypt throw CryptographicException, which is
             // caught below.
-            aes.Decrypt(nonce, sealed_, tag, image);
+            aes.Decrypt(nonce, ciphertext, tag, image);
             return image;
         }
         catch (CryptographicException)
@@ -189,11 +189,11 @@ public sealed class LicenseeStore
         // Every seal takes a new random nonce, because GCM must not reuse a nonce under one key.
         var nonce = RandomNumberGenerator.GetBytes(AesGcm.NonceByteSizes.MaxSize);
         var tag = new byte[AesGcm.TagByteSizes.MaxSize];
-        var sealed_ = new byte[image.Length];
+        var ciphertext = new byte[image.Length];
         using var aes = new AesGcm(SignatureKey(pin), AesGcm.TagByteSizes.MaxSize);
-        aes.Encrypt(nonce, image, sealed_, tag);
+        aes.Encrypt(nonce, image, ciphertext, tag);
 
-        byte[] body = [.. nonce, .. tag, .. sealed_];
+        byte[] body = [.. nonce, .. tag, .. ciphertext];
         WriteAtomic(Path.Combine(_folder, SignatureFile), _protector.Protect(body));
     }
 
