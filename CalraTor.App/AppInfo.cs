@@ -21,10 +21,10 @@ public static class Updates
     public const string FeedUrl = "https://updates.example/downloads/calrator/";
 
     /// <summary>
-    /// A fresh manager per call. The third argument to SimpleWebSource is passed as 30.
+    /// A fresh manager per call; a request to the feed times out after 30 minutes.
     /// </summary>
     static UpdateManager Manager() =>
-        new(new SimpleWebSource(FeedUrl, null, 30));
+        new(new SimpleWebSource(FeedUrl, timeout: 30));
 
     // A failed check means fail quiet and run the installed version.
     public static async Task<UpdateInfo?> CheckAsync()

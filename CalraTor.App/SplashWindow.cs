@@ -14,7 +14,7 @@ namespace CalraTor.App;
 // version, licensee string and email link.
 public partial class SplashWindow : Window
 {
-    static readonly Duration Fade = new(System.TimeSpan.FromMilliseconds(600));
+    static readonly Duration Fade = new(TimeSpan.FromMilliseconds(600));
 
     readonly bool _isAbout;
 

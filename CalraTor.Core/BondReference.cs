@@ -65,7 +65,7 @@ public readonly partial record struct BondReference(int Number, int Year)
         // left whole and refused below.
         if (IsFullYear(year)) year = year[2..];
         // Seven digits at most keeps the int.Parse below inside int range.
-        if (year.Length > 2 || number.Length is > 7) return false;
+        if (year.Length > 2 || number.Length > 7) return false;
 
         // Cannot throw, because both sides are known ASCII digits of bounded length.
         var n = int.Parse(number, CultureInfo.InvariantCulture);

@@ -69,10 +69,9 @@ public static partial class TenantNames
         // as a mismatch.
         if (left.Count == 0 || right.Count == 0) return TenantMatch.NotAvailable;
 
-        int hits;
         // One word in common is enough to pair two people. Both directions are counted: "ANN LEE &
         // BO CHAN" against "ANN LEE" gives hits 1 of 2, so Some.
-        hits = left.Count(p => right.Any(q => p.Overlaps(q)));
+        var hits = left.Count(p => right.Any(q => p.Overlaps(q)));
         if (hits == 0) return TenantMatch.None;
 
         var back = right.Count(q => left.Any(p => p.Overlaps(q)));

@@ -113,12 +113,12 @@ public sealed partial class LicenceViewModel : ObservableObject
         return Run(ct => client.DeactivateAsync(ct));
     }
 
-    private async Task Run(System.Func<CancellationToken, Task> action)
+    private async Task Run(Func<CancellationToken, Task> action)
     {
         IsBusy = true;
         try
         {
-            using CancellationTokenSource cts = new(System.TimeSpan.FromSeconds(30));
+            using CancellationTokenSource cts = new(TimeSpan.FromSeconds(30));
             await action(cts.Token).ConfigureAwait(true);
         }
         catch (LicenseException ex)

@@ -473,7 +473,7 @@ public sealed partial class SessionViewModel : ObservableObject
     {
         // Save reuses the known path without asking. Only the first save prompts, and SaveAs
         // always prompts.
-        var path = FilePath ?? _dialogs.SaveFile(SuggestedFileName(), "CalraTor reconciliation", ".calrator");
+        var path = FilePath ?? _dialogs.SaveFile(SuggestedFileName(), "CalraTor reconciliation", SessionFile.Extension);
         if (path is null)
             return;
         SaveTo(path);
@@ -482,7 +482,7 @@ public sealed partial class SessionViewModel : ObservableObject
     [RelayCommand]
     private void SaveAs()
     {
-        var path = _dialogs.SaveFile(SuggestedFileName(), "CalraTor reconciliation", ".calrator");
+        var path = _dialogs.SaveFile(SuggestedFileName(), "CalraTor reconciliation", SessionFile.Extension);
         if (path is not null)
             SaveTo(path);
     }
@@ -506,7 +506,7 @@ public sealed partial class SessionViewModel : ObservableObject
     private string SuggestedFileName()
     {
         var period = Session.AdministratorReport.Period?.ToString("yyyy-MM", CultureInfo.InvariantCulture) ?? "unknown";
-        return $"Bond reconciliation {period}.calrator";
+        return $"Bond reconciliation {period}{SessionFile.Extension}";
     }
 
     /// <summary>

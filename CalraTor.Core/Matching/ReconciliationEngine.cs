@@ -62,7 +62,7 @@ public static class ReconciliationEngine
             if (openAdmin.TryGetValue(pinned.AdministratorId, out var a)
                 && openAgency.TryGetValue(pinned.AgencyId, out var g))
             {
-                Link(a, g, MatchMethod.Manual, string.IsNullOrWhiteSpace(pinned.Comment) ? "Linked by user." : pinned.Comment!);
+                Link(a, g, MatchMethod.Manual, string.IsNullOrWhiteSpace(pinned.Comment) ? "Linked by user." : pinned.Comment);
             }
         }
 
@@ -256,7 +256,7 @@ public static class ReconciliationEngine
 
         // Expected bond is weekly rent times the state's weeks, e.g. 500 a week times 4 weeks is
         // 2000.
-        var expected = rent.Weekly!.Value * rules.BondWeeksOfRent;
+        var expected = rent.Weekly.Value * rules.BondWeeksOfRent;
         // The bond amount is compared without the pet bond, which is only mentioned in the text.
         var held = a.BondAmount;
         var petBond = a.PetBond > 0 ? $" plus {Money.Format(a.PetBond)} pet bond" : "";

@@ -1,12 +1,11 @@
 namespace CalraTor.Core.Model;
 
-/// <summary>The result of comparing a surety's report of bonds against the listing the filer kept.</summary>
+/// <summary>The result of comparing the administrator's report of bonds against the agency's own report.</summary>
 /// <param name="ReconcileBy">
 /// The date by which the month being reconciled has to be settled, or <c>null</c> when it isn't known.
 /// </param>
 /// <param name="AgencyExcluded">
-/// Every Agency bond <see cref="Rules"/>' <see cref="StateRules.ExcludeAgencyLine"/> removed.
-/// See <see cref="ExcludedAgencyBond"/>.
+/// Every agency bond an <see cref="AgencyExclusion"/> removed. See <see cref="ExcludedAgencyBond"/>.
 /// </param>
 public sealed record Reconciliation(
     AdministratorReport AdministratorReport,
@@ -22,7 +21,7 @@ public sealed record Reconciliation(
     IReadOnlyList<ExcludedAgencyBond> AgencyExcluded);
 
 /// <summary>
-/// One <see cref="AgencyBond"/> that <see cref="StateRules.ExcludeAgencyLine"/> removed from
-/// reconciliation, pairing it with why.
+/// One <see cref="AgencyBond"/> that an <see cref="AgencyExclusion"/> removed from reconciliation,
+/// pairing it with why.
 /// </summary>
 public sealed record ExcludedAgencyBond(AgencyBond Bond, AgencyExclusion Exclusion);

@@ -143,7 +143,7 @@ public sealed class ReconciliationSession
 
         // Keyed by identity rather than row id, so the exclusion can still find the bond when the
         // same bond is loaded again.
-        var identity = Model.BondIdentity.Of(bond);
+        var identity = BondIdentity.Of(bond);
 
         // One exclusion per bond: the latest decision is the one that stands.
         _overrides.RemoveAll(o => o is AgencyExclusion e && e.Identity == identity);
